@@ -1,0 +1,12 @@
+namespace Teste2;
+
+internal static class ApplicationConfiguration
+{
+    public static void Initialize()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+#pragma warning disable WFO5001
+        Application.SetHighDpiMode(HighDpiMode.SystemAware);
+    }
+}
