@@ -6,7 +6,9 @@ internal static class ApplicationConfiguration
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
+#if NET
 #pragma warning disable WFO5001
         Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
     }
 }

@@ -98,6 +98,7 @@ namespace Teste2
         Controls.Add(lblWarnings);
         Name = "Form1";
         Text = "Form1";
+        Load += Form1_Load;
         ResumeLayout(false);
         PerformLayout();
         }
