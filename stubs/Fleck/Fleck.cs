@@ -145,7 +145,7 @@ namespace Fleck
         private static bool AnswerUpgrade(Stream stream)
         {
             var request = new StringBuilder();
-            while (!request.ToString().EndsWith("\r\n\r\n"))
+            while (request.Length < 4 || request.ToString(request.Length - 4, 4) != "\r\n\r\n")
             {
                 int next = stream.ReadByte();
                 if (next < 0)
