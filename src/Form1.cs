@@ -35,16 +35,16 @@ namespace Teste2
             this.Icon = new Icon("btnbx.ico");
             Instance = this;
             gamePath = GetValueFromIni("Paths", "GamePath", "");
-            string pluginsPath = Path.Combine(gamePath, "bin\\win_x64\\plugins");
-            if (!Directory.Exists(pluginsPath))
-            {
-                Directory.CreateDirectory(pluginsPath);
-            }
             if (string.IsNullOrWhiteSpace(gamePath))
             {
                 MessageBox.Show("Configuração ausente! Verifique o config.ini.", "Erro", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 installed = false;
                 return;
+            }
+            string pluginsPath = Path.Combine(gamePath, "bin\\win_x64\\plugins");
+            if (!Directory.Exists(pluginsPath))
+            {
+                Directory.CreateDirectory(pluginsPath);
             }
             telemetryFile = Path.Combine(gamePath, "bin\\win_x64\\plugins\\telemetry.dll");
             inputFile = Path.Combine(gamePath, "bin\\win_x64\\plugins\\input.dll");
@@ -137,6 +137,9 @@ namespace Teste2
         }
         private void startWebsocketServer()
         {
+            // GameData and the clients' handlers Invoke on the form and on lblInfo from their own threads: both need their handles first.
+            CreateHandle();
+            _ = lblInfo.Handle;
             FleckLog.Level = LogLevel.Info;
             server = new WebSocketServer("ws://0.0.0.0:9192");
             Thread t = new Thread(() =>
@@ -209,7 +212,14 @@ namespace Teste2
             }
             if (lblInfo.InvokeRequired)
             {
-                lblInfo.Invoke(new Func<string>(() => lblInfo.Text = text));
+                try
+                {
+                    lblInfo.Invoke(new Func<string>(() => lblInfo.Text = text));
+                }
+                catch (InvalidOperationException)
+                {
+                    // The form was closed, and its handle destroyed, after the loop's check.
+                }
             }
             else
             {
