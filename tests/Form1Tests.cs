@@ -1,4 +1,4 @@
-// Each job of Teste2 through Form1 as Program creates it, with the stand-ins from stubs/ and a client on 127.0.0.1:9192.
+// Tests of Teste2 through Form1 as Program creates it, with the stand-ins from stubs/ and a client on 127.0.0.1:9192.
 using System.Diagnostics;
 using System.Net;
 using System.Net.NetworkInformation;
